@@ -1,0 +1,6 @@
+namespace ZenviVik.Models
+{
+    internal class GetPauzeplannerInputModel : GetActiviteitenAfdelingInputModel
+    {
+    }
+}

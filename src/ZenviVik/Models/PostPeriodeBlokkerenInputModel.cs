@@ -1,0 +1,17 @@
+using System;
+using Newtonsoft.Json;
+
+namespace ZenviVik.Models
+{
+    public class PostPeriodeBlokkerenInputModel
+    {
+        [JsonProperty("afdeling")]
+        public string Afdeling { get; set; }
+
+        [JsonProperty("totDatum")]
+        public DateTime DatumTot { get; set; }
+
+        [JsonProperty("vanDatum")]
+        public DateTime DatumVan { get; set; }
+    }
+}

@@ -1,0 +1,17 @@
+using System;
+using Newtonsoft.Json;
+
+namespace ZenviVik.Models
+{
+    public class PostPeriodeDeblokkerenInputModel
+    {
+        [JsonProperty("afdeling")]
+        public string Afdeling { get; set; }
+
+        [JsonProperty("datumTot")]
+        public DateTime DatumTot { get; set; }
+
+        [JsonProperty("datumVan")]
+        public DateTime DatumVan { get; set; }
+    }
+}
