@@ -4,11 +4,11 @@ using System.Linq;
 using System.Threading.Tasks;
 using NLog;
 using Newtonsoft.Json;
-using NrwApiDb;
-using NrwApiDb.CollectionClasses;
-using NrwApiDb.EntityClasses;
-using NrwApiDb.HelperClasses;
-using NrwApiDb.Linq;
+using JalvotraApiDb;
+using JalvotraApiDb.CollectionClasses;
+using JalvotraApiDb.EntityClasses;
+using JalvotraApiDb.HelperClasses;
+using JalvotraApiDb.Linq;
 using SD.LLBLGen.Pro.LinqSupportClasses;
 using SD.LLBLGen.Pro.ORMSupportClasses;
 

@@ -1,4 +1,4 @@
-using NrwApiDb.Linq;
+using JalvotraApiDb.Linq;
 using ZenviVik.Helpers;
 using ZenviVik.Models;
 using SD.LLBLGen.Pro.LinqSupportClasses;

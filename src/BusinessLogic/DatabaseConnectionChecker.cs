@@ -1,13 +1,13 @@
-using NrwApiDb.CollectionClasses;
-using NrwApiDb.DaoClasses;
-using NrwApiDb.EntityClasses;
+using JalvotraApiDb.CollectionClasses;
+using JalvotraApiDb.DaoClasses;
+using JalvotraApiDb.EntityClasses;
 using SD.LLBLGen.Pro.DQE.SqlServer;
 using SD.LLBLGen.Pro.ORMSupportClasses;
 using System;
 using System.Diagnostics;
 using System.IO;
 using System.Text.RegularExpressions;
-using NrwApiDb;
+using JalvotraApiDb;
 
 namespace ZenviVik.BusinessLogic
 {

@@ -4,11 +4,10 @@ using System.Linq;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using NLog;
-using NrwApiDb;
-using NrwApiDb.CollectionClasses;
-using NrwApiDb.EntityClasses;
-using NrwApiDb.FactoryClasses;
-using NrwApiDb.Linq;
+using JalvotraApiDb;
+using JalvotraApiDb.CollectionClasses;
+using JalvotraApiDb.EntityClasses;
+using JalvotraApiDb.Linq;
 using SD.LLBLGen.Pro.LinqSupportClasses;
 
 namespace ZenviVik.BusinessLogic

@@ -15,6 +15,7 @@ namespace ZenviVik.BusinessLogic
 {
     public class HttpRemoteServerChecker
     {
+        public const string RecurringJobId = nameof(HttpRemoteServerChecker);
         private static readonly Logger MyLogger = LogManager.GetCurrentClassLogger();
 
         public static async Task CheckAndScheduleRecheck()

@@ -20,7 +20,7 @@ namespace ZenviVik.BusinessLogic
     {
         private static readonly Logger MyLogger = LogManager.GetCurrentClassLogger();
 
-        public static void Normalize(int afdelingsId, DateTime startDate)
+        public static string Normalize(int afdelingsId, DateTime startDate)
         {
             var model = new NormalizePersoneelskwartierenInputModel
             {
@@ -28,7 +28,7 @@ namespace ZenviVik.BusinessLogic
                 StartDate = startDate
             };
             MyLogger.Debug($"Enqueue {nameof(NormalizeJob)} {model}");
-            BackgroundJob.Enqueue(() => NormalizeJob(model, CancellationToken.None));
+            return BackgroundJob.Enqueue(() => NormalizeJob(model, CancellationToken.None));
         }
 
         /// <summary>

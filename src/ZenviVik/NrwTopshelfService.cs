@@ -51,9 +51,9 @@ namespace ZenviVik
 
             if (wteServerChecker)
             {
-                RecurringJob.AddOrUpdate<HttpRemoteServerChecker>(
+                RecurringJob.AddOrUpdate(
                     HttpRemoteServerChecker.RecurringJobId,
-                    x => x.CheckAndScheduleRecheck(),
+                    () => HttpRemoteServerChecker.CheckAndScheduleRecheck(),
                     "*/20 7-23 * * 1-6",
                     null,
                     Queue);
@@ -63,9 +63,9 @@ namespace ZenviVik
                 RecurringJob.RemoveIfExists(HttpRemoteServerChecker.RecurringJobId);
             }
 
-            RecurringJob.AddOrUpdate<StoredProcedureRunner>(
+            RecurringJob.AddOrUpdate(
                 StoredProcedureRunner.RecurringJobId,
-                x => x.Run(),
+                () => StoredProcedureRunner.Run(),
                 "1-59/5 * * * *",
                 null,
                 Queue);

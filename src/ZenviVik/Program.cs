@@ -89,7 +89,7 @@ namespace ZenviVik
                                 c.CreateUrlReservationsOnInstall();
                                 c.OpenFirewallPortsOnInstall(ServiceName);
 
-                                c.UseBootstrapper(new NrwNancyBootstrapper());
+                                c.UseBootstrapper(new JalvotraNancyBootstrapper());
                             });
                         });
 
@@ -133,8 +133,8 @@ namespace ZenviVik
             var loggingConfig = new LoggingConfiguration();
             loggingConfig.AddTarget(asyncWrapper);
 
-            loggingConfig.AddRuleForOneLevel(LogLevel.Trace, new NullTarget(), "Hangfire.*", finalMinLevelRule: true);
-            loggingConfig.AddRuleForOneLevel(LogLevel.Debug, new NullTarget(), "Hangfire.*", finalMinLevelRule: true);
+            loggingConfig.AddRuleForOneLevel(LogLevel.Trace, new NullTarget(), "Hangfire.*", final: true);
+            loggingConfig.AddRuleForOneLevel(LogLevel.Debug, new NullTarget(), "Hangfire.*", final: true);
             loggingConfig.AddRuleForAllLevels(asyncWrapper, "*");
 
             LogManager.Configuration = loggingConfig;

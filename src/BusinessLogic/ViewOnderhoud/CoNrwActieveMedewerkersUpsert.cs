@@ -5,10 +5,10 @@ using System.Linq;
 using System.Threading.Tasks;
 using NLog;
 using SD.LLBLGen.Pro.ORMSupportClasses;
-using NrwApiDb.EntityClasses;
-using NrwApiDb.HelperClasses;
-using NrwApiDb.TypedViewClasses;
-using NrwApiDb.CollectionClasses;
+using JalvotraApiDb.EntityClasses;
+using JalvotraApiDb.HelperClasses;
+using JalvotraApiDb.TypedViewClasses;
+using JalvotraApiDb.CollectionClasses;
 using ZenviVik.Extensions;
 
 namespace ZenviVik.BusinessLogic.ViewOnderhoud

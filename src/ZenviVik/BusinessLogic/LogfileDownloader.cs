@@ -2,7 +2,6 @@ using Ionic.Zip;
 using Nancy;
 using Nancy.Responses;
 using ZenviVik.Helpers;
-using JalvotraWebApp;
 using System.IO;
 
 namespace ZenviVik.BusinessLogic

@@ -4,15 +4,12 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Threading.Tasks;
 using NLog;
-using JalvotraApiDb.DatabaseSpecific;
 using JalvotraApiDb.EntityClasses;
 using JalvotraApiDb.HelperClasses;
 using JalvotraApiDb.Linq;
 using ZenviVik.Helpers;
 using ZenviVik.Models;
 using SD.LLBLGen.Pro.ORMSupportClasses;
-using SD.LLBLGen.Pro.QuerySpec;
-using SD.LLBLGen.Pro.QuerySpec.Adapter;
 using SD.LLBLGen.Pro.LinqSupportClasses;
 using System.Data;
 

@@ -1,6 +1,5 @@
 using JalvotraApiDb.CollectionClasses;
 using JalvotraApiDb.EntityClasses;
-using JalvotraApiDb.FactoryClasses;
 using JalvotraApiDb.HelperClasses;
 using JalvotraApiDb.Linq;
 using ZenviVik.Helpers;

@@ -1,8 +1,8 @@
 using System.Linq;
 using NLog;
-using NrwApiDb.EntityClasses;
-using NrwApiDb.HelperClasses;
-using NrwApiDb.Linq;
+using JalvotraApiDb.EntityClasses;
+using JalvotraApiDb.HelperClasses;
+using JalvotraApiDb.Linq;
 using ZenviVik.Extensions;
 
 namespace ZenviVik.Helpers

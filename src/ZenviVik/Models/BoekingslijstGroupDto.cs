@@ -1,5 +1,5 @@
 using System;
-using NrwApiDb.EntityClasses;
+using JalvotraApiDb.EntityClasses;
 
 namespace ZenviVik.Models
 {

@@ -9,6 +9,7 @@ namespace ZenviVik.BusinessLogic
     {
         private static readonly Dictionary<string, DateTime> LogTimeExceptionStackTrace = new Dictionary<string, DateTime>{{ "CoJalvotraActieveMedewerkersUpsert", DateTime.MinValue }, { "ExJalvotraActieveOrdersUpsert", DateTime.MinValue } };
 
+        public const string RecurringJobId = nameof(StoredProcedureRunner);
         private static readonly Logger MyLogger = LogManager.GetCurrentClassLogger();
 
         public static void Run()
@@ -24,7 +25,7 @@ namespace ZenviVik.BusinessLogic
 	        try
 	        {
 	            MyLogger.Debug("Running import procedure CoJalvotraActieveMedewerkersUpsert.");
-	            ActionProcedures.CoJalvotraActieveMedewerkersUpsert();
+	            ViewOnderhoud.CoNrwActieveMedewerkersUpsert.RunAsync().Wait();
 	        }
 	        catch (Exception ex)
 	        {

@@ -1,9 +1,8 @@
 using NLog;
-using NrwApiDb.CollectionClasses;
-using NrwApiDb.EntityClasses;
-using NrwApiDb.FactoryClasses;
-using NrwApiDb.HelperClasses;
-using NrwApiDb.Linq;
+using JalvotraApiDb.CollectionClasses;
+using JalvotraApiDb.EntityClasses;
+using JalvotraApiDb.HelperClasses;
+using JalvotraApiDb.Linq;
 using ZenviVik.Helpers;
 using ZenviVik.Models;
 using SD.LLBLGen.Pro.LinqSupportClasses;

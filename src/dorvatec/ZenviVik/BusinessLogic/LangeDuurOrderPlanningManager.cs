@@ -3,7 +3,6 @@ using NLog;
 using JalvotraApiDb;
 using JalvotraApiDb.CollectionClasses;
 using JalvotraApiDb.EntityClasses;
-using JalvotraApiDb.FactoryClasses;
 using JalvotraApiDb.HelperClasses;
 using JalvotraApiDb.Linq;
 
