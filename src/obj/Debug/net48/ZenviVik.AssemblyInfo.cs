@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("ZenviVik")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("2.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("2.0.0+e0ec86b44823adbca27c9e9e006241ff567736b8")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("2.0.0+5dde570b2635f8e9ce3eef935a19eda7623fc41d")]
 [assembly: System.Reflection.AssemblyProductAttribute("ZenviVik")]
 [assembly: System.Reflection.AssemblyTitleAttribute("ZenviVik")]
 [assembly: System.Reflection.AssemblyVersionAttribute("2.0.0.0")]
