@@ -1,5 +1,3 @@
-// AfdSubParam and AfdelingManager call ToArrayAsync/CacheResultset without importing LinqSupportClasses.
-global using SD.LLBLGen.Pro.LinqSupportClasses;
 using System.Configuration;
 using System.Data;
 using JalvotraApiDb.DaoClasses;
@@ -87,6 +85,8 @@ namespace JalvotraApiDb.HelperClasses
 
 namespace JalvotraApiDb.Linq
 {
+    using SD.LLBLGen.Pro.LinqSupportClasses;
+
     public class LinqMetaData
     {
         public DataSource<ActiefPersoneelEntity> ActiefPersoneel => new DataSource<ActiefPersoneelEntity>();

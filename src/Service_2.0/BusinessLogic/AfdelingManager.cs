@@ -5,6 +5,7 @@ using JalvotraApiDb.EntityClasses;
 using JalvotraApiDb.HelperClasses;
 using JalvotraApiDb.Linq;
 using ZenviVik.Models;
+using SD.LLBLGen.Pro.LinqSupportClasses;
 using SD.LLBLGen.Pro.ORMSupportClasses;
 using System;
 using System.Collections.Generic;

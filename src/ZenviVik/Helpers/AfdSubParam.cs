@@ -4,6 +4,7 @@ using JalvotraApiDb.EntityClasses;
 using JalvotraApiDb.HelperClasses;
 using JalvotraApiDb.Linq;
 using ZenviVik.Extensions;
+using SD.LLBLGen.Pro.LinqSupportClasses;
 
 namespace ZenviVik.Helpers
 {
