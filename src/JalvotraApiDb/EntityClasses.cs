@@ -7,7 +7,6 @@ namespace JalvotraApiDb.EntityClasses
 {
     public abstract class CommonEntityBase : EntityBase
     {
-        static CommonEntityBase() => CommonDaoBase.Initialize();
         protected CommonEntityBase() { }
         protected CommonEntityBase(object primaryKey) : base(primaryKey) { }
         public string BijgewerktDoorGebruiker { get => GetValue<string>(); set => SetValue(value); }

@@ -1,4 +1,3 @@
-using System.Configuration;
 using System.Data;
 using JalvotraApiDb.DaoClasses;
 using JalvotraApiDb.EntityClasses;
@@ -8,11 +7,7 @@ namespace JalvotraApiDb.DaoClasses
 {
     public static class CommonDaoBase
     {
-        static CommonDaoBase() => DbUtils.ConnectionString ??= ConfigurationManager.AppSettings["Main.ConnectionString"];
-
         public static string ActualConnectionString { get => DbUtils.ConnectionString; set => DbUtils.ConnectionString = value; }
-
-        internal static void Initialize() { }
     }
 }
 
@@ -20,7 +15,6 @@ namespace JalvotraApiDb.HelperClasses
 {
     public class Transaction : TransactionBase
     {
-        static Transaction() => CommonDaoBase.Initialize();
         public Transaction(IsolationLevel isolationLevel, string name) : base(isolationLevel, name) { }
     }
 
@@ -129,7 +123,6 @@ namespace JalvotraApiDb.TypedViewClasses
 
     public class CoNrwActieveMedewerkersResultTypedView : TypedViewBase<CoNrwActieveMedewerkersResultRow>
     {
-        static CoNrwActieveMedewerkersResultTypedView() => CommonDaoBase.Initialize();
         public CoNrwActieveMedewerkersResultTypedView() : base("CoNrwActieveMedewerkersResult") { }
     }
 }
@@ -138,7 +131,6 @@ namespace JalvotraApiDb.StoredProcedureCallerClasses
 {
     public static class ActionProcedures
     {
-        static ActionProcedures() => CommonDaoBase.Initialize();
         public static int ExJalvotraActieveOrdersUpsert() => DbUtils.ExecuteProcedure(nameof(ExJalvotraActieveOrdersUpsert));
     }
 }

@@ -23,13 +23,19 @@ namespace SD.LLBLGen.Pro.ORMSupportClasses
 
     public static class DbUtils
     {
-        public static string ConnectionString { get; set; }
+        private static string _connectionString;
+
+        public static string ConnectionString
+        {
+            get => _connectionString ?? System.Configuration.ConfigurationManager.AppSettings["Main.ConnectionString"];
+            set => _connectionString = value;
+        }
 
         internal static string Quote(string name) => "\"" + name + "\"";
 
         internal static NpgsqlConnection Open()
         {
-            var connection = new NpgsqlConnection(ConnectionString ?? throw new InvalidOperationException("No connection string: set CommonDaoBase.ActualConnectionString."));
+            var connection = new NpgsqlConnection(ConnectionString);
             connection.Open();
             return connection;
         }
