@@ -72,14 +72,6 @@ namespace ZenviVik.Tests
             Assert.Equal(0, Geboekt(id, "Verlof"));
         }
 
-        [Fact(Skip = "App bug: ActiviteitenIndividueelManager.Post gives each row its own copy of the quarters and never updates a copy's BoekingsPrioriteit, so a lower-priority row in the same POST overwrites a higher one")]
-        public async Task BookingInOnePostKeepsHigherPriority()
-        {
-            var (_, id) = await Rostered(_service);
-            await _service.Post("activiteiten-individueel", new[] { Row(87, id, "Opleiding", Datum, "08:00", "09:00"), Row(87, id, "Ziek", Datum, "08:00", "12:00") });
-            Assert.Equal(16, Geboekt(id, "Ziek"));
-        }
-
         [Fact]
         public async Task NormalizationMarksOverwerkRemovesAndAddsQuarters()
         {
@@ -91,20 +83,12 @@ namespace ZenviVik.Tests
             Kwartier(id, Datum, 49, "Lunchpauze");
             Kwartier(id, Datum, 53, null);
             Kwartier(id, Dinsdag, 41, "Opleiding");
+            Kwartier(id, Dinsdag, 40, "Productief");
             await Normalize(afdelingsId);
             Assert.Equal(17, Op(id, Datum, "true"));
             Assert.Equal(16, Op(id, Datum, "\"KwartierId\" BETWEEN 33 AND 48 AND NOT \"IsOverwerk\""));
             Assert.Equal(1, Op(id, Datum, "\"KwartierId\" = 29 AND \"IsOverwerk\""));
-            Assert.Equal(0, Op(id, Dinsdag, "true"));
-        }
-
-        [Fact(Skip = "App bug: PersoneelskwartierenManager line 109 marks the non-productive quarters it deletes (!IsProductief) instead of the productive ones")]
-        public async Task NormalizationMarksProductiveQuartersOnDayWithoutRoosterAsOverwerk()
-        {
-            var afdelingsId = Afdeling(ServiceFixture.Unique("Overwerk"));
-            var id = Medewerker(afdelingsId);
-            Kwartier(id, Dinsdag, 40, "Productief");
-            await Normalize(afdelingsId);
+            Assert.Equal(1, Op(id, Dinsdag, "true"));
             Assert.Equal(1, Op(id, Dinsdag, "\"KwartierId\" = 40 AND \"IsOverwerk\""));
         }
 

@@ -106,7 +106,7 @@ namespace ZenviVik.BusinessLogic
                     {
                         // Eerst verwijderen?
                         uow.AddCollectionForDelete(new EditablePersoneelskwartierCollection(col2.Where(x => x.Datum == d && x.Personeelsactiviteit?.Hoofdactiviteit?.IsProductief != true)));
-                        foreach (var col1 in col2.Where(x => x.Datum == d && x.Personeelsactiviteit != null && !x.Personeelsactiviteit.Hoofdactiviteit.IsProductief))
+                        foreach (var col1 in col2.Where(x => x.Datum == d && x.Personeelsactiviteit != null && x.Personeelsactiviteit.Hoofdactiviteit.IsProductief))
                         {
                             if (col1.IsOverwerk) continue;
                             col1.IsOverwerk = true;
