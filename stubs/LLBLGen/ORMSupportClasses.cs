@@ -112,7 +112,6 @@ namespace SD.LLBLGen.Pro.ORMSupportClasses
 
         private EntityInfo(Type type)
         {
-            for (var t = type; t != null; t = t.BaseType) RuntimeHelpers.RunClassConstructor(t.TypeHandle);
             var table = type.GetCustomAttribute<TableAttribute>();
             Type = type;
             Table = DbUtils.Quote(table.Name);
@@ -299,8 +298,6 @@ namespace SD.LLBLGen.Pro.ORMSupportClasses
         public static Predicate operator !=(EntityField f, object value) => f.Compare("<>", value);
         public static Predicate operator >=(EntityField f, object value) => f.Compare(">=", value);
         public static Predicate operator <=(EntityField f, object value) => f.Compare("<=", value);
-        public static Predicate operator >(EntityField f, object value) => f.Compare(">", value);
-        public static Predicate operator <(EntityField f, object value) => f.Compare("<", value);
     }
 #pragma warning restore CS0660, CS0661
 
@@ -313,12 +310,9 @@ namespace SD.LLBLGen.Pro.ORMSupportClasses
 
         public TransactionBase(IsolationLevel isolationLevel, string name)
         {
-            Name = name;
             Connection = DbUtils.Open();
             Tx = Connection.BeginTransaction(isolationLevel);
         }
-
-        public string Name { get; }
 
         public void Add(object participant)
         {
@@ -410,8 +404,7 @@ namespace SD.LLBLGen.Pro.ORMSupportClasses
 
     public static class CacheController
     {
-        private static readonly ConcurrentDictionary<string, ResultsetCache> Caches = new ConcurrentDictionary<string, ResultsetCache>();
-        public static void RegisterCache(string connectionString, ResultsetCache cache) => Caches[connectionString] = cache;
+        public static void RegisterCache(string connectionString, ResultsetCache cache) { }
     }
 
     public abstract class DynamicQueryEngineBase
