@@ -1,13 +1,10 @@
 using System;
-using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Reflection;
 using System.Text;
 using System.Threading.Tasks;
 using Ionic.Zip;
-using Nancy;
 using Xunit;
 
 namespace ZenviVik.Tests
@@ -55,7 +52,7 @@ namespace ZenviVik.Tests
             File.WriteAllText(file, text);
             try
             {
-                var (status, zip, response) = await Raw("logfile/download");
+                var (status, zip, response) = await _service.SendRaw("GET", "logfile/download");
                 Assert.Equal(HttpStatusCode.OK, status);
                 Assert.Equal("application/zip", response.ContentType);
                 Assert.Equal("attachment; filename=\"ZenviVik.zip\"", response.Headers["Content-Disposition"]);
@@ -73,8 +70,8 @@ namespace ZenviVik.Tests
             {
                 File.Delete(file);
             }
-            Assert.Equal(HttpStatusCode.NotFound, (await Raw("logfile/download")).Status);
-            Assert.Equal(HttpStatusCode.NotFound, (await Raw("logfile/98765/download")).Status);
+            Assert.Equal(HttpStatusCode.NotFound, (await _service.SendRaw("GET", "logfile/download")).Status);
+            Assert.Equal(HttpStatusCode.NotFound, (await _service.SendRaw("GET", "logfile/98765/download")).Status);
         }
 
         [Fact]
@@ -283,17 +280,6 @@ namespace ZenviVik.Tests
             Assert.Equal(DBNull.Value, Sql($"SELECT \"BijgewerktDoorGebruiker\" FROM \"Personeel\" WHERE \"PersoneelsId\" = {personeel}"));
             Assert.Equal(15, _service.Log.Logs.Count(l => l.StartsWith("ERROR") && l.Contains(x) && (l.Contains("Incorrect identifier") || l.Contains("Incorrect length"))));
             Assert.Equal(5, NotFound() - notFound);
-        }
-
-        private async Task<(HttpStatusCode Status, byte[] Body, Response Response)> Raw(string path)
-        {
-            var bootstrapper = (JalvotraNancyBootstrapper)typeof(ServiceFixture).GetField("_bootstrapper", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_service);
-            var response = await bootstrapper.HandleRequest(new Request("GET", new Uri("https://localhost:8443/" + path), new NameValueCollection(), new MemoryStream()));
-            using (var stream = new MemoryStream())
-            {
-                response.Contents(stream);
-                return (response.StatusCode, stream.ToArray(), response);
-            }
         }
 
         private static object Sql(string sql) => ServiceFixture.Scalar(sql);

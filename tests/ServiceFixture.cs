@@ -52,6 +52,12 @@ namespace ZenviVik.Tests
 
         public async Task<(HttpStatusCode Status, string Body, Response Response)> Send(string method, string path, object body = null, string user = "tester")
         {
+            var (status, bytes, response) = await SendRaw(method, path, body, user).ConfigureAwait(false);
+            return (status, Encoding.UTF8.GetString(bytes), response);
+        }
+
+        public async Task<(HttpStatusCode Status, byte[] Bytes, Response Response)> SendRaw(string method, string path, object body = null, string user = "tester")
+        {
             var json = body as string ?? (body == null ? "" : JsonConvert.SerializeObject(body));
             var headers = new NameValueCollection { { "Authorization", "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(user + ":pw")) } };
             var request = new Request(method, new Uri("https://localhost:8443/" + path.TrimStart('/')), headers, new MemoryStream(Encoding.UTF8.GetBytes(json)));
@@ -59,7 +65,7 @@ namespace ZenviVik.Tests
             using (var stream = new MemoryStream())
             {
                 response.Contents(stream);
-                return (response.StatusCode, Encoding.UTF8.GetString(stream.ToArray()), response);
+                return (response.StatusCode, stream.ToArray(), response);
             }
         }
 
