@@ -25,6 +25,7 @@ namespace ZenviVik.Tests
             var (dbStatus, db, _) = await _service.Send("GET", "/check-database-connection");
             Assert.Equal(HttpStatusCode.OK, dbStatus);
             Assert.Contains(">Server</td><td style=\"border:1px solid #999;padding:0.5rem;\">localhost</td>", db);
+            Assert.Contains(">Catalog</td><td style=\"border:1px solid #999;padding:0.5rem;\">zenvivik</td>", db);
         }
 
         [Fact]

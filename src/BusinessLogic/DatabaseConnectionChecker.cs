@@ -60,7 +60,7 @@ namespace ZenviVik.BusinessLogic
                     DynamicQueryEngineBase.Switch = tempSwitch;
                     stream.Position = 0;
                     var log = new StreamReader(stream).ReadToEnd();
-                    var catalogMatch = Regex.Match(log, @" FROM \[([^\]]+)\]\.");
+                    var catalogMatch = Regex.Match(log, @" FROM [\[""]([^\]""]+)[\]""]\.");
                     return catalogMatch.Success ? catalogMatch.Groups[1].ToString() : "";
                 }
             }

@@ -114,7 +114,7 @@ namespace SD.LLBLGen.Pro.ORMSupportClasses
         {
             var table = type.GetCustomAttribute<TableAttribute>();
             Type = type;
-            Table = DbUtils.Quote(table.Name);
+            Table = DbUtils.Quote(new NpgsqlConnectionStringBuilder(DbUtils.ConnectionString).Database) + ".\"public\"." + DbUtils.Quote(table.Name);
             PrimaryKey = table.PrimaryKey;
         }
 
