@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using Mono.Security.Authenticode;
 using NLog;
 
 namespace ZenviVik.Helpers
@@ -26,8 +27,19 @@ namespace ZenviVik.Helpers
             Directory.CreateDirectory(directory);
             var cer = Path.Combine(directory, "ssl.cer");
             var pvk = Path.Combine(directory, "ssl.pvk");
-            Run("makecert", $"-r -n CN={hostName} -sv \"{pvk}\" \"{cer}\"");
+            do
+            {
+                File.Delete(cer);
+                File.Delete(pvk);
+                Run("makecert", $"-r -n CN={hostName} -sv \"{pvk}\" \"{cer}\"");
+            } while (!MonoTlsCanUseKey(pvk));
             Run("httpcfg", $"-add -port {Program.Port} -cert \"{cer}\" -pvk \"{pvk}\"");
+        }
+
+        private static bool MonoTlsCanUseKey(string pvk)
+        {
+            var key = PrivateKey.CreateFromFile(pvk).RSA.ExportParameters(true);
+            return new[] { key.D, key.P, key.Q, key.DP, key.DQ, key.InverseQ }.All(part => part[0] != 0 || part[1] >= 0x80);
         }
 
         public static void DeleteSslBinding()
