@@ -186,6 +186,9 @@ namespace ZenviVik.Tests
             await _service.Post("personeelsactiviteiten-update", new[] { new[] { (string)row[0], pauze, "Opleiding", "x", "5", "6", "W2", "0" } });
             row = Assert.Single(await _service.Get("personeelsactiviteiten-voor-hoofdactiviteit", new { hoofdactiviteit = "Opleiding" }), r => (string)r[1] == pauze);
             Assert.Equal($"{pauze}|Opleiding||5|6|W2|0", string.Join("|", row.Skip(1)));
+            Sql($"UPDATE \"Personeelsactiviteit\" SET \"HoofdactiviteitId\" = NULL WHERE \"PersoneelsactiviteitId\" = {row[0]}");
+            row = Assert.Single(await _service.Get("personeelsactiviteiten-voor-hoofdactiviteit", new { hoofdactiviteit = "-" }), r => (string)r[1] == pauze);
+            Assert.Null((string)row[2]);
 
             await _service.Post("personeelsactiviteiten-delete", new[] { new[] { (int)row[0] } });
             Assert.DoesNotContain(await _service.Get("personeelsactiviteiten-voor-hoofdactiviteit", new { hoofdactiviteit = "-" }), r => (string)r[1] == pauze);

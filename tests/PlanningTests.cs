@@ -24,6 +24,14 @@ namespace ZenviVik.Tests
             Assert.Equal(25L, Scalar($"SELECT count(*) FROM \"Lijn\" WHERE \"AfdelingsId\" = {afdId}"));
             await _service.Post("lijnen", new[] { new[] { "3", "Inpak", (string)rows[2][3], afd } });
             Assert.Equal("Inpak", Scalar($"SELECT \"Lijnnaam\" FROM \"Lijn\" WHERE \"LijnId\" = {rows[2][3]}"));
+            var extra = Id($"INSERT INTO \"Lijn\" (\"Lijnnaam\", \"LijnPositie\", \"AfdelingsId\", \"DatumBijgewerkt\") VALUES ('Extra', 3, {afdId}, timezone('UTC', now())) RETURNING \"LijnId\"");
+            var p = Personeel(afdId);
+            Kwartieren(p, Dag, 33, 33, lijn: rows[2][3].ToString());
+            Kwartieren(p, Dag, 34, 34, lijn: extra.ToString());
+            Scalar($"DELETE FROM \"Lijn\" WHERE \"AfdelingsId\" = {afdId} AND \"LijnPositie\" = 25");
+            rows = await _service.Get("lijnen", new { afdeling = afd });
+            Assert.Equal(new[] { "Extra", "Lijn 25" }, new[] { (string)rows[2][1], (string)rows[24][1] });
+            Assert.Equal(2L, Scalar($"SELECT count(*) FROM \"Personeelskwartier\" WHERE \"PersoneelsId\" = {p} AND \"LijnId\" = {extra}"));
         }
 
         [Fact]
@@ -54,6 +62,8 @@ namespace ZenviVik.Tests
             await _service.Post("orders", new[] { new[] { nr, "Opm", "Actie", "", "10", "0.5", "5", "2030-01-01", "2030-01-31", "Actief" } });
             Assert.Empty(await _service.Get("orders", new { afdeling = werk }));
             Assert.Single(await _service.Get("orders", new { afdeling = plan }));
+            await _service.Post("orders", new[] { new[] { nr, "Opm", "Actie", "", "10", "0.5", "5", "", "x", "Actief" } });
+            Assert.Equal(0L, Scalar($"SELECT count(\"StartDatum\") + count(\"EindDatum\") FROM \"Order\" WHERE \"Ordernummer\" = '{nr}'"));
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using JalvotraApiDb.EntityClasses;
@@ -55,7 +56,7 @@ namespace ZenviVik.Tests
         [Fact]
         public async Task BookingRespectsPriorityAndClearsEmptiedActivity()
         {
-            var (_, id) = await Rostered(_service);
+            var (afdeling, id) = await Rostered(_service);
             await _service.Post("activiteiten-individueel", new[] { Row(87, id, "Opleiding", Datum, "09:00", "10:00") });
             await _service.Post("activiteiten-individueel", new[] { Row(87, id, "Productief", Datum, "07:00", "13:00") });
             Assert.Equal(4, Geboekt(id, "Opleiding"));
@@ -70,6 +71,13 @@ namespace ZenviVik.Tests
             await _service.Post("activiteiten-individueel", new[] { Row(87, id, "Opleiding", Datum), Row(86, id, "Verlof", Datum, "08:00", "12:00") });
             Assert.Equal(2, Geboekt(id, "Opleiding"));
             Assert.Equal(0, Geboekt(id, "Verlof"));
+            await _service.Post("activiteiten-individueel", new[] { Row(87, id, "Verlof", Datum, "08:00", "09:00"), Row(87, id, "Ziek", Datum, "08:00", "08:30") });
+            Assert.Equal(2, Geboekt(id, "Ziek"));
+            Assert.Equal(2, Geboekt(id, "Verlof"));
+            var lijnen = (await _service.Get("lijnen", new { afdeling })).Select(r => (int)r[3]).ToArray();
+            ServiceFixture.Scalar($"UPDATE \"Personeelskwartier\" SET \"PersoneelsactiviteitId\" = NULL, \"LijnId\" = CASE WHEN \"KwartierId\" <= 46 THEN {lijnen[0]} ELSE {lijnen[1]} END WHERE \"PersoneelsId\" = {id} AND \"KwartierId\" >= 45");
+            await _service.Post("activiteiten-individueel", new[] { Row(87, id, "Productief", Datum, "11:00", "12:00") });
+            Assert.Equal(2, Op(id, Datum, $"\"LijnId\" = {lijnen[1]} AND \"PersoneelsactiviteitId\" IS NOT NULL"));
         }
 
         [Fact]

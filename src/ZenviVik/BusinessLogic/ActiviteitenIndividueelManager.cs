@@ -17,9 +17,14 @@ namespace ZenviVik.BusinessLogic
 
         private class ActiviteitenRowDto
         {
-            public ActiviteitenRowDto(JalvotraApiDb.CollectionClasses.EditablePersoneelskwartierCollection editablePersoneelskwartieren)
+            public ActiviteitenRowDto(Dictionary<DateTime, PersoneelskwartierDto[]> personeelskwartierenDictionary)
             {
-                PersoneelskwartierenDictionary =
+                PersoneelskwartierenDictionary = personeelskwartierenDictionary;
+            }
+
+            public static Dictionary<DateTime, PersoneelskwartierDto[]> PerDatum(JalvotraApiDb.CollectionClasses.EditablePersoneelskwartierCollection editablePersoneelskwartieren)
+            {
+                return
                     editablePersoneelskwartieren
                         .GroupBy(x => x.Datum.GetValueOrDefault())
                         .ToDictionary(
@@ -55,7 +60,7 @@ namespace ZenviVik.BusinessLogic
 
             public int PersoneelskwartierId { get; }
 
-            public int BoekingsPrioriteit { get; }
+            public int BoekingsPrioriteit { get; private set; }
 
             public bool IsDirty { get; private set; }
 
@@ -65,11 +70,12 @@ namespace ZenviVik.BusinessLogic
 
             public int? PersoneelsactiviteitId { get; private set; }
 
-            public void SetActiviteit(int? personeelsactiviteitId, bool mustResetLijn)
+            public void SetActiviteit(int? personeelsactiviteitId, bool mustResetLijn, int boekingsPrioriteit = int.MaxValue)
             {
                 IsDirty = true;
 
                 PersoneelsactiviteitId = personeelsactiviteitId;
+                BoekingsPrioriteit = boekingsPrioriteit;
                 if (mustResetLijn)
                 {
                     LijnId = null;
@@ -107,7 +113,7 @@ namespace ZenviVik.BusinessLogic
                         .ThenBy(x => x.CompasNr)
                         .FirstOrDefaultAsync().ConfigureAwait(false);
             var activiteiten = (await PersoneelsactiviteitenManager.GetAll().ConfigureAwait(false))
-                    .Where(x => x.Hoofdactiviteit.IsBeschikbaarheid)
+                    .Where(x => x.Hoofdactiviteit != null && x.Hoofdactiviteit.IsBeschikbaarheid)
                     .OrderBy(x => x.HoofdactiviteitId)
                     .ThenBy(x => x.Naam)
                     .ToArray();
@@ -238,6 +244,7 @@ namespace ZenviVik.BusinessLogic
                         .Where(x => personeelsIds.Contains(x.PersoneelsId))
                         .ExecuteAsync<JalvotraApiDb.CollectionClasses.ActiefPersoneelCollection>()
                         .ConfigureAwait(false);
+            var personeelskwartieren = personeelsroosters.ToDictionary(p => p.PersoneelsId, p => ActiviteitenRowDto.PerDatum(p.EditablePersoneelskwartieren));
             var personeelsrooster =
                 checkedTable.Join(activiteiten, r => r[1], a => a.Naam, (r, a) => new {r, a})
                     .Join(personeelsroosters, a => int.Parse(a.r[0]), p => p.PersoneelsId, (a, p) => new {a, p})
@@ -246,7 +253,7 @@ namespace ZenviVik.BusinessLogic
                     .ThenBy(p => p.a.a.Naam)
                     .Select(
                         p =>
-                            new ActiviteitenRowDto(p.p.EditablePersoneelskwartieren)
+                            new ActiviteitenRowDto(personeelskwartieren[p.p.PersoneelsId])
                             {
                                 Row = p.a.r,
                                 PersoneelsactiviteitId = p.a.a.PersoneelsactiviteitId,
@@ -265,8 +272,8 @@ namespace ZenviVik.BusinessLogic
             }
 
             foreach (var items in personeelsrooster
-                .SelectMany(x => x.PersoneelskwartierenDictionary.SelectMany(y => y.Value))
-                .Where(x => x.IsDirty).GroupBy(x => x.PersoneelsactiviteitId))
+                .SelectMany(x => x.PersoneelskwartierenDictionary.SelectMany(y => y.Value)).Distinct()
+                .Where(x => x.IsDirty).GroupBy(x => new { x.PersoneelsactiviteitId, x.LijnId }))
             {
                 // ReSharper disable once LoopCanBeConvertedToQuery
                 foreach (var itemsChunk in items.Chunk(251))
@@ -326,7 +333,7 @@ namespace ZenviVik.BusinessLogic
                         else if (kwartierProxy.PersoneelsactiviteitId != element.PersoneelsactiviteitId && isActive &&
                                  element.BoekingsPrioriteit <= kwartierProxy.BoekingsPrioriteit)
                         {
-                            kwartierProxy.SetActiviteit(element.PersoneelsactiviteitId, !element.IsProductief);
+                            kwartierProxy.SetActiviteit(element.PersoneelsactiviteitId, !element.IsProductief, element.BoekingsPrioriteit);
                         }
                     }
                 }

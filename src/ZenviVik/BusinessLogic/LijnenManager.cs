@@ -34,7 +34,6 @@ namespace ZenviVik.BusinessLogic
             }
 
             await EnsureLijnen(afd.AfdelingsId).ConfigureAwait(false);
-            await RemoveDuplicateLijnen(afd.AfdelingsId).ConfigureAwait(false);
             await CheckLijnNamen(afd.AfdelingsId).ConfigureAwait(false);
             LijnEntity[] lijnEntities = await metaData.Lijn.Where(x => x.AfdelingsId == afd.AfdelingsId).OrderBy(x => x.LijnPositie).ToArrayAsync().ConfigureAwait(false);
 
@@ -86,6 +85,8 @@ namespace ZenviVik.BusinessLogic
         internal static async Task EnsureLijnen(int afdelingsId)
         {
             var deletedLijnen = await new LijnCollection().DeleteMultiAsync(LijnFields.AfdelingsId == afdelingsId & LijnFields.LijnPositie == System.DBNull.Value).ConfigureAwait(false);
+
+            await RemoveDuplicateLijnen(afdelingsId).ConfigureAwait(false);
 
             var metaData = new LinqMetaData();
             LijnEntity[] lijnen = await metaData.Lijn.Where(x => x.AfdelingsId == afdelingsId).ToArrayAsync().ConfigureAwait(false);
@@ -169,6 +170,7 @@ namespace ZenviVik.BusinessLogic
                 MyLogger.Warn($"Keep LijnId {lijnToKeep.LijnId}. Delete {string.Join(", ", lijnIdsToDelete)}.");
                 
                 await new PersoneelskwartierCollection().UpdateMultiAsync(new PersoneelskwartierEntity { LijnId = lijnToKeep.LijnId }, PersoneelskwartierFields.LijnId == lijnIdsToDelete).ConfigureAwait(false);
+                await new OrderlijnplanningCollection().UpdateMultiAsync(new OrderlijnplanningEntity { LijnId = lijnToKeep.LijnId }, OrderlijnplanningFields.LijnId == lijnIdsToDelete).ConfigureAwait(false);
                 await new LijnCollection().DeleteMultiAsync(LijnFields.LijnId == lijnIdsToDelete).ConfigureAwait(false);
             }
         }

@@ -84,7 +84,7 @@ namespace ZenviVik.BusinessLogic
                 .ConfigureAwait(false);
             }
 
-            return personeelsactiviteiten.Select(x => new object[] { x.PersoneelsactiviteitId, x.Naam, x.Hoofdactiviteit.Naam, x.ActiviteitnummerX, x.ActiviteitnummerY, x.ActiviteitnummerZ, x.WteCode, x.IsActief ? 1 : 0 });
+            return personeelsactiviteiten.Select(x => new object[] { x.PersoneelsactiviteitId, x.Naam, x.Hoofdactiviteit?.Naam, x.ActiviteitnummerX, x.ActiviteitnummerY, x.ActiviteitnummerZ, x.WteCode, x.IsActief ? 1 : 0 });
         }
 
         public static async Task Insert(IList<string[]> table, string identityName)

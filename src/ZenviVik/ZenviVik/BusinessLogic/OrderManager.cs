@@ -112,8 +112,8 @@ namespace ZenviVik.BusinessLogic
                 entity.AantalArtikelen = decimal.TryParse(r[4], out decimal aantalArtikelen) ? aantalArtikelen : default(decimal);
                 entity.UrenPerArtikel = decimal.TryParse(r[5], out decimal urenPerArtikel) ? urenPerArtikel : default(decimal);
                 entity.BenodigdeTijd = decimal.TryParse(r[6], out decimal benodigdeTijd) ? benodigdeTijd : default(decimal);
-                entity.StartDatum = DateTime.TryParse(r[7], out DateTime startDatum) ? startDatum : default(DateTime);
-                entity.EindDatum= DateTime.TryParse(r[8], out DateTime eindDatum) ? eindDatum : default(DateTime);
+                entity.StartDatum = DateTime.TryParse(r[7], out DateTime startDatum) ? startDatum : (DateTime?)null;
+                entity.EindDatum= DateTime.TryParse(r[8], out DateTime eindDatum) ? eindDatum : (DateTime?)null;
                 entity.Status = string.Equals(r[9], "Actief", StringComparison.OrdinalIgnoreCase) ? "Actief" : r[9];
 
                 if (entity.IsDirty)

@@ -267,7 +267,7 @@ namespace ZenviVik.BusinessLogic
 
 					//het element bestaat niet;
 					//we mogen enkel updaten
-					if(!alreadyExists)
+					if(!alreadyExists || Kwartieren.BeginTijdstippen[row[6]] > Kwartieren.EindTijdstippen[row[7]])
 						continue;
 
 					var entriesToDelete = new List<string[]> {row};
