@@ -3,11 +3,11 @@ namespace ZenviVik {
     
     [global::System.Runtime.CompilerServices.CompilerGeneratedAttribute()]
     [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.VisualStudio.Editors.SettingsDesigner.SettingsSingleFileGenerator", "16.2.0.0")]
-    internal sealed class custom : global::System.Configuration.ApplicationSettingsBase {
+    internal sealed class Settings : global::System.Configuration.ApplicationSettingsBase {
         
-        private static custom defaultInstance = ((custom)(global::System.Configuration.ApplicationSettingsBase.Synchronized(new custom())));
+        private static Settings defaultInstance = ((Settings)(global::System.Configuration.ApplicationSettingsBase.Synchronized(new Settings())));
         
-        public static custom Default {
+        public static Settings Default {
             get {
                 return defaultInstance;
             }
