@@ -61,7 +61,7 @@ public sealed class NrwNancyModule : NancyModule
         });
 
         // LOG
-        this.Get("/test-exception", _ => throw new System.ApplicationException($"Test Exception"));
+        this.Get("/test-exception", _ => throw new System.ApplicationException("Test Exception"));
         this.Get("/logfile/{seq:int}/download", param => LogfileDownloader.Zipped(param.seq));
         this.Get("/logfile/download", param => LogfileDownloader.Zipped(int.MinValue));
 
@@ -427,9 +427,8 @@ public sealed class NrwNancyModule : NancyModule
         });
 
 
-        Get(this.Path("wte-evaluatie/input/{afdeling:int}/{datumVan:datetime(yyyy-MM-dd)}/{datumTot:datetime(yyyy-MM-dd)}"),
-            async param => await WteInputManager.GetInput(param.Afdeling, param.DatumVan, param.DatumTot).ConfigureAwait(false) )
-            ;
+        this.Get(this.Path("wte-evaluatie/input/{afdeling:int}/{datumVan:datetime(yyyy-MM-dd)}/{datumTot:datetime(yyyy-MM-dd)}"),
+            async param => await WteInputManager.GetInput(param.afdeling, param.datumVan, param.datumTot).ConfigureAwait(false));
     }
 
     /// <summary>
@@ -439,10 +438,10 @@ public sealed class NrwNancyModule : NancyModule
     private static string HomePageContents()
     {
         return $@"<html>
-<head><title>{ "ZenviVik" }</title></head>
+<head><title>{Program.ServiceName}</title></head>
 <body style=""margin:0;"">
 <p style=""background-color:#cde;border-bottom:1px solid #ccc;font-family:Georgia,serif;margin:0 auto 2rem;padding:2rem;text-align:center;"">
-{ "API Webservice for \"Naar Rooster Werken\""}<br />
+{Program.ServiceDescription}<br />
 <em>v{ServerVersion}</em>
 </p>
 <p style=""font-family:Georgia,serif;margin:1rem auto;width:30rem;"">

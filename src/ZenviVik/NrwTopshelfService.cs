@@ -105,7 +105,7 @@ namespace ZenviVik
         private static int DeleteOldHangfireJobs()
         {
             var keys = JobStorage.Current.GetMonitoringApi()
-                .EnqueuedJobs("default", 0, int.MaxValue)
+                .EnqueuedJobs(Queue, 0, int.MaxValue)
                 .Select(x => x.Key).ToArray();
             if (keys.Length == 0)
             {

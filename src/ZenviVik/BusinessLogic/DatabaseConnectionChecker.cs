@@ -17,10 +17,10 @@ namespace ZenviVik.BusinessLogic
         {
             var info = new DatabaseConnectionInfo();
             return $@"<html>
-<head><title>{"ZenviVik"}</title></head>
+<head><title>{Program.ServiceName}</title></head>
 <body style=""margin:0;"">
 <p style=""background-color:#cde;border-bottom:1px solid #ccc;font-family:Georgia,serif;margin:0 auto 2rem;padding:2rem;text-align:center;"">
-{"API Webservice for \"Naar Rooster Werken\""}<br />
+{Program.ServiceDescription}<br />
 <em>v{NrwNancyModule.ServerVersion}</em>
 </p>
 <div style=""font-family:Georgia,serif;margin:1rem auto;width:24rem;"">

@@ -15,11 +15,11 @@ namespace ZenviVik.BusinessLogic {
     static class UrenplanningManager {
         private class KwartierIdLijnId {
             public int KwartierId;
-            public System.Nullable<int> LijnId;
+            public int? LijnId;
         }
 
         private class LijnDto {
-            public System.Nullable<double> BenodigdeUren { get; set; }
+            public double? BenodigdeUren { get; set; }
             public string LijnNaam { get; set; }
             public int LijnNummer { get; set; }
             public string NonEmptyLijnNaam { get => string.IsNullOrEmpty(LijnNaam) ? string.Format("Lijn {0}", LijnNummer) : LijnNaam; }
@@ -172,7 +172,7 @@ namespace ZenviVik.BusinessLogic {
             int afdelingsId = int.Parse(checkedTable[0][1]);
             DateTime datum = DateTime.Parse(checkedTable[0][2]);
 
-            MyLogger.Trace(string.Format("{0}.{1} personeelsIds = [ {2} ], afdelingsId = {3}, datum = {4:yyyy-MM-dd}", "UrenplanningManager", "Post", string.Join(", ", personeelsIds), afdelingsId, datum));
+            MyLogger.Trace(string.Format("{0}.{1} personeelsIds = [ {2} ], afdelingsId = {3}, datum = {4:yyyy-MM-dd}", nameof(UrenplanningManager), nameof(Post), string.Join(", ", personeelsIds), afdelingsId, datum));
 
             await LijnenManager.EnsureLijnen(afdelingsId).ConfigureAwait(false);
             LijnEntity[] lijnenArray = await metaData.Lijn.ToArrayAsync().ConfigureAwait(false);
