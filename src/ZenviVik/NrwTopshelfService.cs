@@ -36,20 +36,20 @@ namespace ZenviVik
         private static void ConfigureHangfire()
         {
             Directory.CreateDirectory(Path.Combine(AssemblyUtility.GetAssemblyDirectory(), "data"));
-            var storage = new LiteDbStorageOptions {InvisibilityTimeout = TimeSpan.FromHours(3)};
+            var storageOptions = new LiteDbStorageOptions {InvisibilityTimeout = TimeSpan.FromHours(3)};
 
-            GlobalConfiguration.Configuration.UseLiteDbStorage(@"data\ZenviVik-Hangfire.db", storage);
+            GlobalConfiguration.Configuration.UseLiteDbStorage(@"data\ZenviVik-Hangfire.db", storageOptions);
         }
 
         private void ConfigureRecurringJobs()
         {
             // By default, we want the HttpRemoteServerChecker to be active, unless configured so.
-            var wteServerChecker = Regex.IsMatch(
+            var watchIfWteServerIsAlive = Regex.IsMatch(
                 System.Configuration.ConfigurationManager.AppSettings["WatchIfWteServerIsAlive"] ?? "true",
                 @"^\s*(?:true|yes|1)\s*$",
                 RegexOptions.IgnoreCase);
 
-            if (wteServerChecker)
+            if (watchIfWteServerIsAlive)
             {
                 RecurringJob.AddOrUpdate(
                     HttpRemoteServerChecker.RecurringJobId,

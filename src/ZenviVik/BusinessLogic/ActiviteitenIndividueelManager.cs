@@ -238,16 +238,16 @@ namespace ZenviVik.BusinessLogic
                 checkedTable.Select(x => int.Parse(x[0])).Distinct().ToArray();
             var startDatum = DateTime.Parse(checkedTable[0][2]);
 
-            var personeelsroosters =
+            var actiefPersoneel =
                 await
                     metaData.ActiefPersoneel.WithPath(GetEditablePrefetchPath(startDatum))
                         .Where(x => personeelsIds.Contains(x.PersoneelsId))
                         .ExecuteAsync<JalvotraApiDb.CollectionClasses.ActiefPersoneelCollection>()
                         .ConfigureAwait(false);
-            var personeelskwartieren = personeelsroosters.ToDictionary(p => p.PersoneelsId, p => ActiviteitenRowDto.PerDatum(p.EditablePersoneelskwartieren));
-            var personeelsrooster =
+            var personeelskwartieren = actiefPersoneel.ToDictionary(p => p.PersoneelsId, p => ActiviteitenRowDto.PerDatum(p.EditablePersoneelskwartieren));
+            var activiteitenRows =
                 checkedTable.Join(activiteiten, r => r[1], a => a.Naam, (r, a) => new {r, a})
-                    .Join(personeelsroosters, a => int.Parse(a.r[0]), p => p.PersoneelsId, (a, p) => new {a, p})
+                    .Join(actiefPersoneel, a => int.Parse(a.r[0]), p => p.PersoneelsId, (a, p) => new {a, p})
                     .OrderBy(p => p.p.PersoneelsId)
                     .ThenBy(p => p.a.a.Hoofdactiviteit.BoekingsPrioriteit)
                     .ThenBy(p => p.a.a.Naam)
@@ -265,13 +265,13 @@ namespace ZenviVik.BusinessLogic
                     .ToArray();
 
             // ReSharper disable once ForCanBeConvertedToForeach
-            for (int i = 0; i < personeelsrooster.Length; i++)
+            for (int i = 0; i < activiteitenRows.Length; i++)
             {
-                var x = personeelsrooster[i];
+                var x = activiteitenRows[i];
                 UpdatePersoneelskwartierenForOneRow(x, startDatum);
             }
 
-            foreach (var items in personeelsrooster
+            foreach (var items in activiteitenRows
                 .SelectMany(x => x.PersoneelskwartierenDictionary.SelectMany(y => y.Value)).Distinct()
                 .Where(x => x.IsDirty).GroupBy(x => new { x.PersoneelsactiviteitId, x.LijnId }))
             {
@@ -308,16 +308,16 @@ namespace ZenviVik.BusinessLogic
                     continue;
                 }
 
-                var offset = 0;
-                var duration = 0;
+                var starttijdId = 0;
+                var eindtijdId = 0;
                 if (Helpers.Kwartieren.LooksLikeTimePair(element.Row[j], element.Row[j + 1]))
                 {
                     var entity = element.Personeelsroosters.FirstOrDefault(y => y.Datum == d);
 
-                    (offset, duration) = Helpers.Kwartieren.GetKwartierRange(element.Row[j], element.Row[j + 1], entity);
+                    (starttijdId, eindtijdId) = Helpers.Kwartieren.GetKwartierRange(element.Row[j], element.Row[j + 1], entity);
                 }
 
-                if (offset == 0)
+                if (starttijdId == 0)
                 {
                     PersoneelskwartierDto.UpdateActiviteitToNull(element.PersoneelsactiviteitId, kwartierProxies);
                 }
@@ -325,7 +325,7 @@ namespace ZenviVik.BusinessLogic
                 {
                     foreach (var kwartierProxy in kwartierProxies)
                     {
-                        var isActive = kwartierProxy.KwartierId >= offset && kwartierProxy.KwartierId <= duration;
+                        var isActive = kwartierProxy.KwartierId >= starttijdId && kwartierProxy.KwartierId <= eindtijdId;
                         if (kwartierProxy.PersoneelsactiviteitId == element.PersoneelsactiviteitId && !isActive)
                         {
                             kwartierProxy.SetActiviteitNull();

@@ -62,7 +62,7 @@ namespace ZenviVik.BusinessLogic
 			foreach (var order in orders)
 			{
 				var orderlijnen = await metaData.Orderlijnplanning
-					.WithPath(GetStatusSortOrder())
+					.WithPath(GetOrderlijnplanningPrefetchPath())
 					.Where(Predicate(afd, order.OrderId, order.EindDatum))
 					.OrderBy(x => x.Datum)
 					.ThenBy(x => x.StarttijdId)
@@ -371,7 +371,7 @@ namespace ZenviVik.BusinessLogic
 
 
 		internal static Func<IPathEdgeRootParser<OrderlijnplanningEntity>,
-							IPathEdgeRootParser<OrderlijnplanningEntity>> GetStatusSortOrder()
+							IPathEdgeRootParser<OrderlijnplanningEntity>> GetOrderlijnplanningPrefetchPath()
 		{
 			return olp => olp.Prefetch(x => x.Order)
 							.Prefetch(x => x.Lijnstatus)
@@ -445,13 +445,13 @@ namespace ZenviVik.BusinessLogic
 		}
 
 
-		internal static Task DeleteByPredicate(int lijnId, int orderId, DateTime datum1, DateTime datum2)
+		internal static Task DeleteByPredicate(int lijnId, int orderId, DateTime datumVan, DateTime datumTot)
 		{
 			return new OrderlijnplanningCollection().DeleteMultiAsync(
 				(OrderlijnplanningFields.LijnId == lijnId)   &
 				(OrderlijnplanningFields.OrderId == orderId) &
-				(OrderlijnplanningFields.Datum >= datum1)    &
-				(OrderlijnplanningFields.Datum <= datum2));
+				(OrderlijnplanningFields.Datum >= datumVan)  &
+				(OrderlijnplanningFields.Datum <= datumTot));
 		}
 	}
 }

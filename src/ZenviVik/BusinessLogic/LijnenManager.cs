@@ -37,10 +37,10 @@ namespace ZenviVik.BusinessLogic
             await CheckLijnNamen(afd.AfdelingsId).ConfigureAwait(false);
             LijnEntity[] lijnEntities = await metaData.Lijn.Where(x => x.AfdelingsId == afd.AfdelingsId).OrderBy(x => x.LijnPositie).ToArrayAsync().ConfigureAwait(false);
 
-            return Queryable(lijnEntities);
+            return Rows(lijnEntities);
         }
 
-        internal static IEnumerable<IEnumerable<object>> Queryable(IList<LijnEntity> lijnen)
+        internal static IEnumerable<IEnumerable<object>> Rows(IList<LijnEntity> lijnen)
         {
             for (int positie = 1; positie <= 25; positie++)
             {

@@ -69,7 +69,7 @@ namespace ZenviVik.BusinessLogic
                 MyLogger.Warn("OrderManager.Post: empty table.");
 
             // order numbers
-            var oNrs = rows.Select(x => x[0]).ToArray();
+            var ordernummers = rows.Select(x => x[0]).ToArray();
 
             // load existing orders
             OrderEntity[] orders;
@@ -80,7 +80,7 @@ namespace ZenviVik.BusinessLogic
                         o => o.Prefetch(x => x.OrderWerkafdelingen)
                             .SubPath(ow => ow.Prefetch(x => x.Afdeling))
                     )
-                    .Where(x => oNrs.Contains(x.Ordernummer))
+                    .Where(x => ordernummers.Contains(x.Ordernummer))
                     .ToArrayAsync().ConfigureAwait(false);
             }
 

@@ -23,14 +23,14 @@ namespace ZenviVik.BusinessLogic
             OrderCollection col;
             if (model.SortKey == "datum")
                 col = await metaData.Order
-                        .Where(qx(afd.AfdelingsId))
+                        .Where(IsActieveOrderVanAfdeling(afd.AfdelingsId))
                         .OrderBy(x => x.EindDatum)
                         .ThenBy(x => x.StartDatum)
                         .ThenBy(x => x.Ordernummer)
                     .ExecuteAsync<OrderCollection>().ConfigureAwait(false);
             else
                 col = await metaData.Order
-                        .Where(qx(afd.AfdelingsId))
+                        .Where(IsActieveOrderVanAfdeling(afd.AfdelingsId))
                         .OrderBy(x => x.Ordernummer)
                     .ExecuteAsync<OrderCollection>().ConfigureAwait(false);
 
@@ -76,7 +76,7 @@ namespace ZenviVik.BusinessLogic
         /// Query (met expression) om de orders af gewerkt voor bepaald werkafdeling af gewerkt te krijgen
         /// </summary>
         /// <param name="afdelingsId">Is AfdelingId van de planningafdeling</param>
-        internal static Expression<Func<OrderEntity, bool>> qx(int afdelingsId) => x =>
+        internal static Expression<Func<OrderEntity, bool>> IsActieveOrderVanAfdeling(int afdelingsId) => x =>
             (x.Status == "Actief") &&
             (x.AfdelingsId == afdelingsId || x.OrderWerkafdelingen.Any(y => y.AfdelingsId == afdelingsId));
     }

@@ -237,8 +237,8 @@ namespace ZenviVik.BusinessLogic {
         }
 
         private static async Task EnsureActiviteitProductief(LinqMetaData metaData) {
-            var hoofd_activiteit = await metaData.Personeelsactiviteit.FirstOrDefaultAsync(x => x.Hoofdactiviteit.IsProductief).ConfigureAwait(false);
-            if (hoofd_activiteit != null) return;
+            var activiteitProductief = await metaData.Personeelsactiviteit.FirstOrDefaultAsync(x => x.Hoofdactiviteit.IsProductief).ConfigureAwait(false);
+            if (activiteitProductief != null) return;
 
             var hoofdactiviteit = await metaData.Hoofdactiviteit.OrderBy(x => x.HoofdactiviteitId).FirstOrDefaultAsync(x => x.IsProductief).ConfigureAwait(false);
             if (hoofdactiviteit == null) {
