@@ -157,16 +157,13 @@ namespace ZenviVik
             var client = new LookupClient();
             try
             {
-                var hostNames = Dns.GetHostAddresses(Dns.GetHostName())
+                return Dns.GetHostAddresses(Dns.GetHostName())
                     .Where(ip => ip.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
                     .Select(ip => client.GetHostName(ip))
                     .Where(x => !string.IsNullOrEmpty(x))
                     .Distinct()
                     .OrderByDescending(s => s.Count(c => c == '.'))
                     .ToArray();
-
-                return hostNames;
-
             }
             catch (Exception exception)
             {

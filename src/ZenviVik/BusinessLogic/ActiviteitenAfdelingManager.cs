@@ -24,12 +24,12 @@ namespace ZenviVik.BusinessLogic
             var actiefPersoneel = await metaData.ActiefPersoneel
                         .WithPath(p => p
                            .Prefetch<PersoneelsroosterEntity>(e => e.Personeelsroosters)
-                           .FilterOn(x => x.Datum >= model.Datum && x.Datum < model.Datum.AddDays((double)42))
+                           .FilterOn(x => x.Datum >= model.Datum && x.Datum < model.Datum.AddDays(42))
                                 .SubPath(pr => pr.Prefetch<KwartierEntity>(e => e.KwartierStart))
                                 .SubPath(pr => pr.Prefetch<KwartierEntity>(e => e.KwartierEind))
                            .OrderBy(x => x.Datum)
                         .Prefetch<PersoneelskwartierEntity>(e => e.Personeelskwartieren)
-                           .FilterOn(x => x.Datum >= model.Datum && x.Datum < model.Datum.AddDays((double)42) && x.Personeelsactiviteit.Naam == model.Activiteit)
+                           .FilterOn(x => x.Datum >= model.Datum && x.Datum < model.Datum.AddDays(42) && x.Personeelsactiviteit.Naam == model.Activiteit)
                            .OrderBy(x => x.Datum)
                            .OrderBy(x => x.KwartierId)
                            .SubPath(kw => kw.Prefetch<KwartierEntity>(e => e.Kwartier))
@@ -44,15 +44,15 @@ namespace ZenviVik.BusinessLogic
         static IEnumerable<object> BuildRow(JalvotraApiDb.EntityClasses.ActiefPersoneelEntity entity, DateTime datum)
         {
             var showAster = entity.Personeelsroosters.Any() ? "" : " (*)";
-            var tmp = new List<dynamic>() { entity.Achternaam + showAster, entity.Voornaam, null };
+            var row = new List<dynamic>() { entity.Achternaam + showAster, entity.Voornaam, null };
             foreach (var d in Enumerable.Range(0, 6 * 7).Select(i => datum.AddDays(i)))
             {
-                tmp.Add(entity.Personeelskwartieren.Where(x => x.Datum == d).Min(x => x.Kwartier.Begintijdstip));
-                tmp.Add(entity.Personeelskwartieren.Where(x => x.Datum == d).Max(x => x.Kwartier.Eindtijdstip));
+                row.Add(entity.Personeelskwartieren.Where(x => x.Datum == d).Min(x => x.Kwartier.Begintijdstip));
+                row.Add(entity.Personeelskwartieren.Where(x => x.Datum == d).Max(x => x.Kwartier.Eindtijdstip));
             }
-            tmp.Add(entity.PersoneelsId);
+            row.Add(entity.PersoneelsId);
 
-            return tmp;
+            return row;
         }
     }
 }

@@ -15,18 +15,18 @@ namespace ZenviVik.BusinessLogic
         {
             var afd = new AfdSubParam(model.Afdeling);
             var metaData = new LinqMetaData();
-            var pk = await metaData.Personeelskwartier
+            var personeelskwartieren = await metaData.Personeelskwartier
                 .Where(x =>
                     x.Personeel.AfdelingsId == afd.AfdelingsId &&
                     x.Datum >= model.Datum && x.Datum < model.Datum.AddDays(42) &&
                     (x.Personeelsactiviteit == null || !x.Personeelsactiviteit.Hoofdactiviteit.IsPauze || !x.Personeelsactiviteit.Hoofdactiviteit.IsBeschikbaarheid)
                     )
-                .ToArrayAsync<PersoneelskwartierEntity>().ConfigureAwait(false);
+                .ToArrayAsync().ConfigureAwait(false);
 
             return new List<object[]> {
                 Enumerable.Range(0, 42)
                     .Select(i => model.Datum.AddDays(i))
-                    .Select(d => (decimal)pk.Count(x => x.Datum == d) / 4m)
+                    .Select(d => personeelskwartieren.Count(x => x.Datum == d) / 4m)
                     .Cast<object>()
                     .ToArray()
             };

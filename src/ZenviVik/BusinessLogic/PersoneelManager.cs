@@ -87,10 +87,11 @@ namespace ZenviVik.BusinessLogic
                 System.Data.IsolationLevel.ReadCommitted, "uow"), true).ConfigureAwait(false);
         }
 
-        internal static System.Linq.Expressions.Expression<Func<PersoneelEntity, bool>>FilterExpression(int afdelingsId, string subafdeling, bool alleenActief) => x =>(x.AfdelingsId == afdelingsId || x.WerkafdelingsId == afdelingsId)
- && (subafdeling == "" || x.Subafdeling == subafdeling)
- && (!alleenActief || x.IsActief);
-        internal static IEnumerable<object>ToRow(PersoneelEntity entity) =>
+        internal static System.Linq.Expressions.Expression<Func<PersoneelEntity, bool>> FilterExpression(int afdelingsId, string subafdeling, bool alleenActief) => x =>
+            (x.AfdelingsId == afdelingsId || x.WerkafdelingsId == afdelingsId)
+            && (subafdeling == "" || x.Subafdeling == subafdeling)
+            && (!alleenActief || x.IsActief);
+        internal static IEnumerable<object> ToRow(PersoneelEntity entity) =>
              new object[] { entity.Achternaam,
                      entity.Voornaam,
                      null,

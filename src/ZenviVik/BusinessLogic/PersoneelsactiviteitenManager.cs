@@ -184,13 +184,11 @@ namespace ZenviVik.BusinessLogic
         {
             LinqMetaData metaData = new LinqMetaData();
 
-            Dictionary<string, int> sectoren = (await (from Hoofdactiviteit in metaData.Hoofdactiviteit
-                                                       select Hoofdactiviteit).ToArrayAsync()
+            return (await (from Hoofdactiviteit in metaData.Hoofdactiviteit
+                           select Hoofdactiviteit).ToArrayAsync()
                 .ConfigureAwait(false))
                 .GroupBy(x => x.Naam)
                 .ToDictionary(x => x.Key, x => x.Min(y => y.HoofdactiviteitId));
-
-            return sectoren;
         }
 
         private static readonly Logger MyLogger = LogManager.GetCurrentClassLogger();

@@ -43,8 +43,7 @@ namespace ZenviVik.BusinessLogic
             try
             {
                 var metaData = new LinqMetaData();
-                ActiefPersoneelCollection collection;
-                using (collection = await metaData.ActiefPersoneel
+                using (var collection = await metaData.ActiefPersoneel
                     .WithPath(p => p
                         .Prefetch(x => x.Personeelsroosters)
                         .FilterOn(x => x.Datum >= model.StartDate && x.Datum < model.StartDate.AddDays(42)))
@@ -67,8 +66,7 @@ namespace ZenviVik.BusinessLogic
         {
             var uow = new UnitOfWork();
             var bulkInsert = new SqlBulkCopier<EditablePersoneelskwartierEntity>();
-            EditablePersoneelskwartierCollection col2;
-            using (col2 = await new LinqMetaData().EditablePersoneelskwartier
+            using (var kwartieren = await new LinqMetaData().EditablePersoneelskwartier
                 .WithPath(pk => pk
                     .Prefetch(x => x.Personeelsactiviteit)
                     .SubPath(pa => pa
@@ -82,18 +80,18 @@ namespace ZenviVik.BusinessLogic
                     if (rooster?.StarttijdId.HasValue == true && rooster.EindtijdId.HasValue)
                     {
                         // Eerst verwijderen?
-                        var opTeRuimen = col2.Where(x => x.Datum == d && x.Personeelsactiviteit?.Hoofdactiviteit?.IsProductief != true && (x.KwartierId < rooster.StarttijdId || x.KwartierId > rooster.EindtijdId));
+                        var opTeRuimen = kwartieren.Where(x => x.Datum == d && x.Personeelsactiviteit?.Hoofdactiviteit?.IsProductief != true && (x.KwartierId < rooster.StarttijdId || x.KwartierId > rooster.EindtijdId));
                         uow.AddCollectionForDelete(new EditablePersoneelskwartierCollection(opTeRuimen));
-                        foreach (var col1 in col2.Where(x => x.Datum == d))
+                        foreach (var kwartier in kwartieren.Where(x => x.Datum == d))
                         {
-                            bool isOverwerk = col1.Personeelsactiviteit?.Hoofdactiviteit?.IsProductief == true && (col1.KwartierId < rooster.StarttijdId || col1.KwartierId > rooster.EindtijdId);
-                            if (col1.IsOverwerk != isOverwerk)
+                            bool isOverwerk = kwartier.Personeelsactiviteit?.Hoofdactiviteit?.IsProductief == true && (kwartier.KwartierId < rooster.StarttijdId || kwartier.KwartierId > rooster.EindtijdId);
+                            if (kwartier.IsOverwerk != isOverwerk)
                             {
-                                col1.IsOverwerk = isOverwerk;
-                                uow.AddForSave(col1);
+                                kwartier.IsOverwerk = isOverwerk;
+                                uow.AddForSave(kwartier);
                             }
                         }
-                        var kwartierIds = col2.Where(x => x.Datum == d).Select(x => x.KwartierId.GetValueOrDefault());
+                        var kwartierIds = kwartieren.Where(x => x.Datum == d).Select(x => x.KwartierId.GetValueOrDefault());
                         var manquerende = Enumerable.Range(rooster.StarttijdId.Value, rooster.EindtijdId.Value - rooster.StarttijdId.Value + 1).Except(kwartierIds);
                         bulkInsert.AddRange(manquerende.Select(kwartierId => new EditablePersoneelskwartierEntity()
                         {
@@ -105,12 +103,12 @@ namespace ZenviVik.BusinessLogic
                     else
                     {
                         // Eerst verwijderen?
-                        uow.AddCollectionForDelete(new EditablePersoneelskwartierCollection(col2.Where(x => x.Datum == d && x.Personeelsactiviteit?.Hoofdactiviteit?.IsProductief != true)));
-                        foreach (var col1 in col2.Where(x => x.Datum == d && x.Personeelsactiviteit != null && x.Personeelsactiviteit.Hoofdactiviteit.IsProductief))
+                        uow.AddCollectionForDelete(new EditablePersoneelskwartierCollection(kwartieren.Where(x => x.Datum == d && x.Personeelsactiviteit?.Hoofdactiviteit?.IsProductief != true)));
+                        foreach (var kwartier in kwartieren.Where(x => x.Datum == d && x.Personeelsactiviteit != null && x.Personeelsactiviteit.Hoofdactiviteit.IsProductief))
                         {
-                            if (col1.IsOverwerk) continue;
-                            col1.IsOverwerk = true;
-                            uow.AddForSave(col1);
+                            if (kwartier.IsOverwerk) continue;
+                            kwartier.IsOverwerk = true;
+                            uow.AddForSave(kwartier);
                         }
                     }
                 }
