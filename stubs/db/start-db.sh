@@ -3,7 +3,10 @@
 set -e
 cd "$(dirname "$0")/../.."
 [ -x /usr/bin/pg_ctlcluster ] && [ -d /usr/lib/postgresql/15 ] || { apt-get update && apt-get install -y postgresql; }
-pg_ctlcluster 15 main status >/dev/null 2>&1 || pg_ctlcluster 15 main start
+if ! pg_isready -q; then
+    pgrep -x postgres >/dev/null || rm -f /var/lib/postgresql/15/main/postmaster.pid /var/run/postgresql/15-main.pid
+    pg_ctlcluster 15 main start
+fi
 runuser -u postgres -- psql -q -v ON_ERROR_STOP=1 <<'SQL'
 DROP DATABASE IF EXISTS zenvivik WITH (FORCE);
 DROP ROLE IF EXISTS zenvivik;
