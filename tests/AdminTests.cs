@@ -26,6 +26,7 @@ namespace ZenviVik.Tests
             Assert.Equal(HttpStatusCode.OK, dbStatus);
             Assert.Contains(">Server</td><td style=\"border:1px solid #999;padding:0.5rem;\">localhost</td>", db);
             Assert.Contains(">Catalog</td><td style=\"border:1px solid #999;padding:0.5rem;\">zenvivik</td>", db);
+            Assert.False(SD.LLBLGen.Pro.ORMSupportClasses.DynamicQueryEngineBase.Switch.TraceVerbose);
         }
 
         [Fact]

@@ -73,7 +73,7 @@ namespace ZenviVik.Tests
             var afdelingsId = Afdeling(ServiceFixture.Unique("Import"), nummer.ToString());
             var naam = ServiceFixture.Unique("Compas");
             var order = ServiceFixture.Unique("Order");
-            Insert($"\"CoNrwActieveMedewerkersResult\" VALUES ('{compasNr}', '{naam}', 'Sam', '{nummer}', 38, 'Vast', 1976) RETURNING 0");
+            Insert($"\"CoNrwActieveMedewerkersResult\" VALUES ('{compasNr}', ' {naam} ', 'Sam', '{nummer}', 38, 'Vast', 1976) RETURNING 0");
             Insert($"\"Importkostenplaats\" (\"Kostenplaats\", \"AfdelingsId\") VALUES ('{compasNr}', {afdelingsId}) RETURNING 0");
             Insert($"\"ExActieveOrders\" VALUES (' {order} ', 'Klant', 'Omschrijving', {compasNr}) RETURNING 0");
             RecurringJob.TriggerJob(StoredProcedureRunner.RecurringJobId);

@@ -45,7 +45,7 @@ namespace ZenviVik.Tests
         {
             var afdeling = ServiceFixture.Unique("Afd");
             var id = Medewerker(Afdeling(afdeling));
-            await service.Post("rooster-afdeling", new[] { Row(86, id, Datum, "08:00", "12:00") });
+            await service.Post("rooster-afdeling", new[] { Row(86, id), Row(86, id, Datum, "08:00", "12:00") });
             await WaitFor(() => Geboekt(id) > 0);
             return (afdeling, id);
         }
@@ -72,6 +72,7 @@ namespace ZenviVik.Tests
             Assert.Equal(new[] { "08:00", "12:00" }, new[] { (string)rows[0][1], (string)rows[0][2] });
             var opleiding = rows.Single(r => (string)r[0] == "Opleiding");
             Assert.Equal(new[] { "09:00", "10:00", null }, new[] { (string)opleiding[1], (string)opleiding[2], (string)opleiding[3] });
+            Assert.Equal("[[]]", (await _service.Get("activiteiten-individueel", new { personeelsId = -id, datum = Datum })).ToString(Newtonsoft.Json.Formatting.None));
         }
 
         [Fact]

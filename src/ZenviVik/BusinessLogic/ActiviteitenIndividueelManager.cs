@@ -112,6 +112,10 @@ namespace ZenviVik.BusinessLogic
                         .OrderBy(x => x.Achternaam)
                         .ThenBy(x => x.CompasNr)
                         .FirstOrDefaultAsync().ConfigureAwait(false);
+            if (entity == null)
+            {
+                return new List<object>[] { new List<object>() };
+            }
             var activiteiten = (await PersoneelsactiviteitenManager.GetAll().ConfigureAwait(false))
                     .Where(x => x.Hoofdactiviteit != null && x.Hoofdactiviteit.IsBeschikbaarheid)
                     .OrderBy(x => x.HoofdactiviteitId)

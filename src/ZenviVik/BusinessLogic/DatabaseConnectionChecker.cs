@@ -50,14 +50,14 @@ namespace ZenviVik.BusinessLogic
                 using (Stream stream = new MemoryStream())
                 {
                     TriggerStaticConstructorForDynamicQueryEngineBase();
-                    var tempSwitch = DynamicQueryEngineBase.Switch;
+                    var tempLevel = DynamicQueryEngineBase.Switch.Level;
                     DynamicQueryEngineBase.Switch.Level = TraceLevel.Verbose;
                     var traceListenerName = Guid.NewGuid().ToString();
                     Trace.Listeners.Add(new TextWriterTraceListener(stream, traceListenerName));
                     new KwartierCollection().GetDbCount();  // to fill up the `ActualConnectionString`
                     Trace.Flush();
                     Trace.Listeners.Remove(traceListenerName);
-                    DynamicQueryEngineBase.Switch = tempSwitch;
+                    DynamicQueryEngineBase.Switch.Level = tempLevel;
                     stream.Position = 0;
                     var log = new StreamReader(stream).ReadToEnd();
                     var catalogMatch = Regex.Match(log, @" FROM [\[""]([^\]""]+)[\]""]\.");

@@ -134,17 +134,18 @@ Sam Example at sam@support.example.
                 if (!await IsServerRespondingToPing(uri).ConfigureAwait(false))
                     return false;
 
-                var client = new HttpClient { BaseAddress = uri };
-                var result = await client.SendAsync(new HttpRequestMessage(HttpMethod.Head, uri)).ConfigureAwait(false);
-
-                if (result.IsSuccessStatusCode)
+                using (var client = new HttpClient { BaseAddress = uri })
+                using (var result = await client.SendAsync(new HttpRequestMessage(HttpMethod.Head, uri)).ConfigureAwait(false))
                 {
-                    MyLogger.Trace($"Successfully executed HEAD request on {uri}");
-                    return true;
-                }
+                    if (result.IsSuccessStatusCode)
+                    {
+                        MyLogger.Trace($"Successfully executed HEAD request on {uri}");
+                        return true;
+                    }
 
-                MyLogger.Error($"{nameof(IsServerAlive)} {result.StatusCode} {result.ReasonPhrase}");
-                return false;
+                    MyLogger.Error($"{nameof(IsServerAlive)} {result.StatusCode} {result.ReasonPhrase}");
+                    return false;
+                }
             }
             catch (Exception e)
             {
@@ -157,12 +158,14 @@ Sam Example at sam@support.example.
         {
             try
             {
-                var ping = new Ping();
-                var reply = await ping.SendPingAsync(uri.Host, 2000).ConfigureAwait(false);
-                if (reply.Status != IPStatus.Success)
+                using (var ping = new Ping())
                 {
-                    MyLogger.Error($"PingStatus {uri.Host}: {reply.Status}");
-                    return false;
+                    var reply = await ping.SendPingAsync(uri.Host, 2000).ConfigureAwait(false);
+                    if (reply.Status != IPStatus.Success)
+                    {
+                        MyLogger.Error($"PingStatus {uri.Host}: {reply.Status}");
+                        return false;
+                    }
                 }
             }
             catch (Exception e)

@@ -73,8 +73,9 @@ namespace ZenviVik.BusinessLogic
                     var afdSubParam = new AfdSubParam(row[1]);
                     afdelingsId = afdSubParam.AfdelingsId;
                 }
-                catch
+                catch (Exception e)
                 {
+                    MyLogger.Error(e, $"Incorrect afdeling for row: {JsonConvert.SerializeObject(row)}.");
                     continue;
                 }
 
@@ -134,8 +135,9 @@ namespace ZenviVik.BusinessLogic
                     var afdSubParam = new AfdSubParam(row[2]);
                     afdelingsId = afdSubParam.AfdelingsId;
                 }
-                catch
+                catch (Exception e)
                 {
+                    MyLogger.Error(e, $"Incorrect afdeling for row: {JsonConvert.SerializeObject(row)}.");
                     continue;
                 }
                 if (afdelingsId != 0)

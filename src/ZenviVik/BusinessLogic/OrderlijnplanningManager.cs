@@ -164,8 +164,9 @@ namespace ZenviVik.BusinessLogic
             var orderIds = dtos.Select(x => x.Order.OrderId).Cast<int?>().Distinct().ToArray();
             var datums = dtos.Select(x => x.Datum).Cast<DateTime?>().Distinct().ToArray();
 
+            var lijnstatusId = statusActive?.LijnstatusId;
             return await metaData.EditableOrderlijnplanning
-                .Where(x => x.LijnstatusId == statusActive.LijnstatusId && orderIds.Contains(x.OrderId) && datums.Contains(x.Datum))
+                .Where(x => x.LijnstatusId == lijnstatusId && orderIds.Contains(x.OrderId) && datums.Contains(x.Datum))
                 .ToArrayAsync().ConfigureAwait(false);
         }
 

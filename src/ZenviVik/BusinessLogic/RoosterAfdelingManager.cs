@@ -73,7 +73,7 @@ namespace ZenviVik.BusinessLogic
         {
             var metaData = new LinqMetaData();
             var personeelskwartierenNormalizeHandler = new PersoneelskwartierenNormalizeHandler();
-            var checkedTable = table.Where(x => x.Length == 86 && x.Take(2).Any(y => !string.IsNullOrEmpty(y)));
+            var checkedTable = table.Where(x => x.Length == 86 && x.Take(2).All(y => !string.IsNullOrEmpty(y)));
             foreach (var row in checkedTable)
             {
                 var personeelsId = int.Parse(row[0]);

@@ -178,9 +178,9 @@ namespace ZenviVik.BusinessLogic {
             LijnEntity[] lijnenArray = await metaData.Lijn.ToArrayAsync().ConfigureAwait(false);
             Dictionary<int, int> lijnen = lijnenArray.ToDictionary(x => x.AfdelingsId == afdelingsId ? x.LijnPositie.GetValueOrDefault() : x.LijnId * 100, x => x.LijnId);
 
-            int activiteitProductief = (await metaData.Personeelsactiviteit
+            int? activiteitProductief = (await metaData.Personeelsactiviteit
                 .FirstOrDefaultAsync(x => x.Hoofdactiviteit.IsProductief)
-                .ConfigureAwait(false)).PersoneelsactiviteitId;
+                .ConfigureAwait(false))?.PersoneelsactiviteitId;
 
             var personeel = await metaData.ActiefPersoneel
                 .WithPath(p => p

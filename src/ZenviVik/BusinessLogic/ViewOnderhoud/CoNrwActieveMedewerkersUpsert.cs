@@ -62,11 +62,11 @@ namespace ZenviVik.BusinessLogic.ViewOnderhoud
                     .Select(kvp => new PersoneelEntity
                     {
                         CompasNr = kvp.Key, // Matches with PersoneelId.
-                        Achternaam = kvp.Value.Achternaam,
-                        Voornaam = kvp.Value.Voornaam,
+                        Achternaam = kvp.Value.Achternaam.Trim(),
+                        Voornaam = kvp.Value.Voornaam.Trim(),
                         Afdeling = afdelingsLookup.TryGetValue(kvp.Value.OrgPlaats.Trim(), out var gjAfd) ? gjAfd : null,
                         CompasUrenWeek = Convert.ToDecimal(kvp.Value.Contracttijd),
-                        Regeling = kvp.Value.Regeling,
+                        Regeling = kvp.Value.Regeling.Trim(),
                         IsActief = true,
                         DatumAangemaakt = DateTime.UtcNow,
                         DatumBijgewerkt = DateTime.UtcNow,
